@@ -241,6 +241,7 @@ You can also enable the option to modify the META-data of each 'Arbitrary data o
             // is read, then authentication runs, before any data object is touched.
             this.PreRegionOperations.Add(new InfSls32EnterProgMode(this.I2CApi, Parameters, this.InfSls32Data));
             this.PreRegionOperations.Add(new InfSLS32ReadVendorCert(this.I2CApi, Parameters, this.InfSls32Data));
+            this.PreRegionOperations.Add(new InfSLS32ReadOemCert(this.I2CApi, Parameters, this.InfSls32Data));
             this.PreRegionOperations.Add(new InfSls32DoAuthentication(this.I2CApi, Parameters, this.InfSls32Data));
 
             // This one dictionary instance is shared by all 32 data slots.
@@ -275,6 +276,11 @@ You can also enable the option to modify the META-data of each 'Arbitrary data o
                 // Metadata for every slot is written only after all regions are processed, so a
                 // locking metadata value cannot block the data write of its slot.
                 this.PostRegionOperations.Add(new InfSls32WriteDataObjectMetaData(this.I2CApi, Parameters, this.InfSls32Data, this.DataSlot[i]));
+            }
+
+            if (Convert.ToInt32(JobBceProcessEnumSls32) == (int)JobBceProcessSls32.Erase)
+            {
+                this.PreRegionOperationsSet2.Add(new InfSLS32ResetOemCert(this.I2CApi, Parameters, this.InfSls32Data));
             }
 
             // Issue Writing OEM Certificate at the end of set2

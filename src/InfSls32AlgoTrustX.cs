@@ -4,6 +4,7 @@ using System.Linq;
 
 using AlgoFoundation;
 using AlgoI2C;
+using AlgoI2CPhy;
 using DataIO.Viper.DriverBase.Driver;
 using DataIO.Viper.DriverInterface.Driver;
 using Newtonsoft.Json;
@@ -128,7 +129,7 @@ You can also enable the option to modify the META-data of each 'Arbitrary data o
             InfSls32Data = new InfSls32Data(this);
 
             // The default job runs secure programming followed by verify. Validate only demands a
-            // certificate state for the SecureProgramming and SecureCertificateVerify choices.
+            // certificate state for the SecureProgrammingVerify and SecureVerifyOnly choices.
             JobProcessEnum = JobProgVerifyProcessSls32.SecureProgrammingVerify;
             JobBceProcessEnumSls32 = JobBceProcessSls32.None;
             // The certificate state starts undefined. Validate rejects that value when a
@@ -198,6 +199,7 @@ You can also enable the option to modify the META-data of each 'Arbitrary data o
             // The vendor certificate is read before authentication, and both steps run before any
             // region operation.
             PreRegionOperations.Add(new InfSLS32ReadVendorCert(I2CApi, Parameters, InfSls32Data));
+            PreRegionOperations.Add(new InfSLS32ReadOemCert(I2CApi, Parameters, InfSls32Data));
             PreRegionOperations.Add(new InfSls32DoAuthentication(I2CApi, Parameters, InfSls32Data));
 
             #region DATA SLOT CONFIGURATION
@@ -304,6 +306,11 @@ You can also enable the option to modify the META-data of each 'Arbitrary data o
                 sequence++;
             }
 
+            if (Convert.ToInt32(JobBceProcessEnumSls32) == (int)JobBceProcessSls32.Erase)
+            {
+                PreRegionOperationsSet2.Add(new InfSLS32ResetOemCert(I2CApi, Parameters, InfSls32Data));
+            }
+
             // Add the post region operations
             PostRegionOperationsSet2.Add(new InfSLS32WriteOemCert(I2CApi, Parameters, InfSls32Data));
             // The OEM certificate is written, then verified, then its slot state is set. The state
@@ -330,8 +337,8 @@ You can also enable the option to modify the META-data of each 'Arbitrary data o
             // may leave it undefined.
             if (Convert.ToInt32(CertificateState) == (int)CertificateLcso.LcsoUndefinedState)
             {
-                if ((Convert.ToInt32(JobProcessEnum) == (int)JobProgVerifyProcessSls32.SecureProgramming) || 
-                    (Convert.ToInt32(JobProcessEnum) == (int)JobProgVerifyProcessSls32.SecureCertificateVerify))
+                if ((Convert.ToInt32(JobProcessEnum) == (int)JobProgVerifyProcessSls32.SecureProgrammingVerify) || 
+                    (Convert.ToInt32(JobProcessEnum) == (int)JobProgVerifyProcessSls32.SecureVerifyOnly))
                 {
                     errors.Add(new DriverValidationError(DriverErrors.DriverConfiguration, "Please define a state for the OEM Certificate Data slot."));
                     errorAccured = true;

@@ -3,8 +3,8 @@ using ViperExceptions;
 using AlgoFoundation;
 using AlgoI2CBasic;
 using AlgoI2CPhy;
-using AlbeRo.Viper.DriverInterface.Driver;
-using AlbeRo.Logger;
+using DataIO.Viper.DriverInterface.Driver;
+using DataIO.Logger;
 using System.Collections.ObjectModel;
 using System.Text;
 
@@ -19,7 +19,7 @@ namespace AlgoInfSLS32A
 		SLS32Parameters _parms;
         IAlgoI2CApi _api;
         InfSls32Data _i2CSls32Data;
-		protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+		protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
 
         public InfSls32EnterProgMode(IAlgoI2CApi api, SLS32Parameters parameters, InfSls32Data i2CSls32Data)
         {
