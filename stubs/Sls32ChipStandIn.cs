@@ -108,8 +108,7 @@ namespace AlgoI2CBasic
         public void SetReset(bool release)
         {
             _released = release;
-            _pending.Clear();
-            _command.Clear();
+            ResetCommandInterface();
             _objects[0xF1C2].Data[0] = 0x00;
         }
 
