@@ -240,8 +240,8 @@ You can also enable the option to modify the META-data of each 'Arbitrary data o
             // Pre-region order matters: programming mode is entered, then the vendor certificate
             // is read, then authentication runs, before any data object is touched.
             this.PreRegionOperations.Add(new InfSls32EnterProgMode(this.I2CApi, Parameters, this.InfSls32Data));
-            this.PreRegionOperations.Add(new InfSLS32ReadVendorCert(this.I2CApi, Parameters, this.InfSls32Data));
             this.PreRegionOperations.Add(new InfSLS32ReadOemCert(this.I2CApi, Parameters, this.InfSls32Data));
+            this.PreRegionOperations.Add(new InfSLS32ReadVendorCert(this.I2CApi, Parameters, this.InfSls32Data));
             this.PreRegionOperations.Add(new InfSls32DoAuthentication(this.I2CApi, Parameters, this.InfSls32Data));
 
             // This one dictionary instance is shared by all 32 data slots.

@@ -196,10 +196,10 @@ You can also enable the option to modify the META-data of each 'Arbitrary data o
 
             // Add the pre-region operations
             PreRegionOperations.Add(new InfSls32EnterProgMode(I2CApi, Parameters, InfSls32Data));
+            PreRegionOperations.Add(new InfSLS32ReadOemCert(I2CApi, Parameters, InfSls32Data));
             // The vendor certificate is read before authentication, and both steps run before any
             // region operation.
             PreRegionOperations.Add(new InfSLS32ReadVendorCert(I2CApi, Parameters, InfSls32Data));
-            PreRegionOperations.Add(new InfSLS32ReadOemCert(I2CApi, Parameters, InfSls32Data));
             PreRegionOperations.Add(new InfSls32DoAuthentication(I2CApi, Parameters, InfSls32Data));
 
             #region DATA SLOT CONFIGURATION

@@ -93,12 +93,6 @@ namespace AlgoInfSLS32A
             // Check the result length... If it's not the right length something's gone wrong.. have to consider what could cause this
             if (result.Length <= pages)
             {
-                // A first byte of 0xFF is the device failure marker, checked the same way as in
-                // the write operation.
-                if (result[0] == 0xFF)
-                {
-                    throw new ViperException(ErrorCodes.UnexpectedResultLength, string.Format("Fail to provide object data - 0x{0:X2}", result[0]));
-                }
                 Array.Copy(result, 0, dataSlice.Data, 0, result.Length);
             }
             else

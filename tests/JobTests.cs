@@ -137,7 +137,7 @@ namespace Security.Tests
         {
             var chip = new Sls32ChipStandIn(true);
             SecurityApplianceStandIn appliance = Appliance(0);
-            byte[] data = Bytes(1500, 6);
+            byte[] data = Bytes(1500, 255);
             Run(true, chip, appliance, Job("DataProgramming", dataObjects: new Dictionary<string, object>
             {
                 ["18"] = new { Data = Convert.ToHexString(data) },
@@ -232,7 +232,13 @@ namespace Security.Tests
         [Fact]
         public void AUsbTypeCVendorCertificateIsRefused()
         {
-            Assert.Contains("Unsupported vendor certificate tag: 194", Fails(false, new Sls32ChipStandIn(false, 0xC2), Appliance(1), Job("SecureProgrammingVerify")).Message);
+            SecurityApplianceStandIn appliance = Appliance(1);
+            Assert.Contains("Unsupported vendor certificate tag: 194", Fails(false, new Sls32ChipStandIn(false, 0xC2), appliance, Job("SecureProgrammingVerify")).Message);
+
+            // The refused chip used up no serial number
+            var chip = new Sls32ChipStandIn(false);
+            Run(false, chip, appliance, Job("SecureProgrammingVerify"));
+            AssertOemCertificate(chip);
         }
 
         [Fact]
