@@ -1,5 +1,5 @@
-// Runs a job's actions on one chip stand-in, as the programming system would:
-//   Example E|X <job file> program|read ... [--tag 30|C0|C2] [--empty-socket]
+// Runs jobs' actions on one chip stand-in, as the programming system would:
+//   Example E|X <job file> program|read ... [<job file> program|read ...] [--tag 30|C0|C2] [--empty-socket]
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -33,23 +33,38 @@ namespace Example
                     positional.Add(args[i]);
                 }
             }
-            if (positional.Count < 3 || (positional[0] != "E" && positional[0] != "X"))
+            if (positional.Count < 3 || (positional[0] != "E" && positional[0] != "X") || positional[1] == "program" || positional[1] == "read")
             {
-                Console.WriteLine("Usage: Example E|X <job file> program|read ... [--tag 30|C0|C2] [--empty-socket]");
+                Console.WriteLine("Usage: Example E|X <job file> program|read ... [<job file> program|read ...] [--tag 30|C0|C2] [--empty-socket]");
                 return 2;
             }
 
-            // The serial number file is named relative to the job file.
-            JObject job = JObject.Parse(File.ReadAllText(positional[1]));
-            string serialNumberFile = Path.Combine(Path.GetDirectoryName(Path.GetFullPath(positional[1])), (string)job["SerialNumberFile"] ?? "");
+            // One chip and one appliance for the whole run, so that a later job meets what an
+            // earlier one provisioned and the appliance verifies the OEM certificates it issued.
             bool trustX = positional[0] == "X";
-            var host = new Host(trustX, job, new Sls32ChipStandIn(trustX, vendorCertTag, emptySocket), new SecurityApplianceStandIn(serialNumberFile));
+            var chip = new Sls32ChipStandIn(trustX, vendorCertTag, emptySocket);
+            SecurityApplianceStandIn appliance = null;
+            Host host = null;
 
-            foreach (string action in positional.Skip(2))
+            foreach (string argument in positional.Skip(1))
             {
+                // An argument other than an action is a job file; it sets the job for the actions
+                // after it.
+                if (argument != "program" && argument != "read")
+                {
+                    JObject job = JObject.Parse(File.ReadAllText(argument));
+                    if (appliance == null)
+                    {
+                        // The serial number file is named relative to the first job file.
+                        string serialNumberFile = Path.Combine(Path.GetDirectoryName(Path.GetFullPath(argument)), (string)job["SerialNumberFile"] ?? "");
+                        appliance = new SecurityApplianceStandIn(serialNumberFile);
+                    }
+                    host = new Host(trustX, job, chip, appliance);
+                    continue;
+                }
                 try
                 {
-                    string stopped = host.Run(action);
+                    string stopped = host.Run(argument);
                     if (stopped != null)
                     {
                         Console.WriteLine(stopped);
@@ -58,7 +73,7 @@ namespace Example
                 }
                 catch (ViperException exception)
                 {
-                    Console.WriteLine("{0} failed - {1}: {2}", action, exception.ErrorCode, exception.Message);
+                    Console.WriteLine("{0} failed - {1}: {2}", argument, exception.ErrorCode, exception.Message);
                     return 1;
                 }
             }
