@@ -406,12 +406,16 @@ namespace AlgoInfSLS32A {
                 
                 // The whole request is sent again for each attempt; partial data from an earlier
                 // attempt is not reused.
+                result1 = null;
+                retrieveCompleted = false;
                 WriteCommandReadMultiPages(0x80, buffer, (uint) buffer.Length);
 
                 byte ptcr = 0xFF;
                 var resultOffset = 0;
                 while (!retrieveCompleted) {
 
+                    // A packet that is not read in this pass leaves no payload behind.
+                    result2 = null;
                     uint readFifoCount;
                     if (CheckDeviceBusy(out readFifoCount, _api, 10000)) {
                         // Wait for chip response timeout!"
@@ -460,8 +464,9 @@ namespace AlgoInfSLS32A {
                     var dataObjectLength = 0;
                     // ptcr 0x00 is an unchained reply: byte 0 is the status, bytes 2-3 the
                     // big-endian object length and the data starts at byte 4. A non-zero status
-                    // leaves result1 null, so the loop keeps waiting for packets.
+                    // leaves result1 null, so the next attempt sends the request again.
                     if (ptcr == 0x00) {
+                        retrieveCompleted = true;
                         if (result2[0] == 0x00) {
                             // No chaining - Status must be 0
                             dataObjectLength = result2[3];
@@ -473,7 +478,6 @@ namespace AlgoInfSLS32A {
                             result1 = new byte[dataObjectLength];
                             Array.Copy(result2, 4, result1, 0, result2.Length - 4);
                             resultOffset += result2.Length - 4;
-                            retrieveCompleted = true;
                         }
                     }
                     else {
@@ -538,9 +542,8 @@ namespace AlgoInfSLS32A {
                     }
                 }
 
-                // Success is judged only by a buffer having been allocated from a header with
-                // status 0.
-                if (result1 != null) {
+                // Success needs the whole reply and a buffer allocated from a header with status 0.
+                if (retrieveCompleted && (result1 != null)) {
                     //Success - Break while loop
                     break;
                 }
@@ -589,8 +592,7 @@ namespace AlgoInfSLS32A {
                     commandFrame[7] = LowByte(dataObjectLen + 4);
                     commandFrame[8] = objectRange;
                     commandFrame[9] = objectAddress;
-                    // Only the single-frame path writes the caller's offset; the chained path
-                    // always starts at offset 0.
+                    // The caller's offset goes in bytes 10-11, as in the first chained frame.
                     commandFrame[10] = (byte)(SecondByte(objectOffset));
                     commandFrame[11] = (byte)(LowByte(objectOffset));
                     
@@ -636,8 +638,8 @@ namespace AlgoInfSLS32A {
                 }
                 else {
                     uint bytesWritten = 0;
-                    // writeCompleted is not reset between attempts, so once a chain has been fully
-                    // sent a later attempt does not send it again.
+                    // Each attempt sends the whole chain again.
+                    writeCompleted = false;
                     while (!writeCompleted) {
                         if (bytesWritten == 0) {
                             // First chained frame, ptcr 0x01: 277 bytes in total, carrying the
@@ -654,8 +656,8 @@ namespace AlgoInfSLS32A {
                             commandFrame[7] = (byte) ((dataObjectLen + 4) & 0xFF);
                             commandFrame[8] = objectRange;
                             commandFrame[9] = objectAddress;
-                            commandFrame[10] = 0;
-                            commandFrame[11] = 0;
+                            commandFrame[10] = (byte)(SecondByte(objectOffset));
+                            commandFrame[11] = (byte)(LowByte(objectOffset));
                             Array.Copy(buffer, 0, commandFrame, 12, responseMaxLength - 9);
                             dataObjectLen -= (responseMaxLength - 9);
                             bytesWritten += (responseMaxLength - 9);
@@ -1039,10 +1041,10 @@ namespace AlgoInfSLS32A {
                     }
                 }
                 else {
-                    if (retArray.Length != 5 && chking == 0) {
+                    if (retArray.Length != 5) {
                         if (chking == 0) {
                             throw new ViperException(ErrorCodes.AlgoEvalFail,
-                                $"Unable to read Error Register after {retArray[4]} - Format is not a match");
+                                $"Unable to read Error Register after {errorInfo} - Format is not a match");
                         }
                     }
                     else {

@@ -100,7 +100,7 @@ namespace AlgoInfSLS32A
 
         public bool Validate(System.Collections.ObjectModel.Collection<DriverValidationError> errors)
         {
-            // Returns true if either access condition validates, not only when both do.
+            // Returns true when either access condition has an error.
             bool bIsValid = _i2CSls32Data.ValidateCustomerSettings(ref errors, _dataObjNumber.ReadAccessCondition, _dataObjNumber.DataObjNumber, "Read Access Condition");
             if (_i2CSls32Data.ValidateCustomerSettings(ref errors, _dataObjNumber.ChangeAccessCondition, _dataObjNumber.DataObjNumber, "Change Access Condition") == true)
             {

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography.X509Certificates;
+using System.Threading.Tasks;
 using AlgoI2CBasic;
 using AlgoInfSLS32A;
 using Example;
@@ -175,12 +176,13 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void ALockedDataObjectRefusesALaterWrite()
+        public void AccessConditionsRefuseALaterWriteOrRead()
         {
             var chip = new Sls32ChipStandIn(false);
             var job = Job("DataProgramming", dataObjects: new Dictionary<string, object>
             {
                 ["1"] = new { Data = Convert.ToHexString(Bytes(100, 7)), EnableModifyStateAndChangeAccessCondition = true, ValueLcso = "LcsoOperationalState", ChangeAccessCondition = "E1-FC-07" },
+                ["2"] = new { EnableModifyStateAndChangeAccessCondition = true, ReadAccessCondition = "FF" },
             });
             Run(false, chip, Appliance(0), job);
             Assert.Equal(0x07, chip.ObjectLcso(0xF1D0));
@@ -188,6 +190,27 @@ namespace Security.Tests
             ViperException refused = Fails(false, chip, Appliance(0), job);
 
             Assert.Contains("Access condition not satisfied", refused.Message);
+
+            // The refused read of object 2 ends after its retries
+            Task<ViperException> read = Task.Run(() => Assert.Throws<ViperException>(() => new Host(false, job, chip, Appliance(0)).Run("read")));
+            Assert.True(read.Wait(TimeSpan.FromSeconds(60)));
+            Assert.Contains("No data from object provided", read.Result.Message);
+        }
+
+        [Fact]
+        public void AChainedWriteLandsAtItsOffset()
+        {
+            var chip = new Sls32ChipStandIn(true);
+            chip.VccPowerUp(3.3f);
+            chip.VioPowerUp(3.3f);
+            chip.SetReset(true);
+            var data = new InfSls32Data();
+            data.Init(chip, 1728);
+            byte[] bytes = Bytes(600, 6);
+
+            data.WriteCommandWriteMultiPagesRetry(out _, 0xF1, 0xE0, 100, bytes, (uint)bytes.Length, 17, "writing Data Object");
+
+            Assert.Equal(bytes, chip.ObjectData(0xF1E0)[100..700]);
         }
 
         [Fact]
