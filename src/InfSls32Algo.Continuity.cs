@@ -9,10 +9,10 @@ using DataIO.Viper.DriverBase.Driver;
 
 namespace AlgoInfSLS32A
 {
-    #region Continuity Methods
-
     public partial class InfSls32Algo
     {
+        #region Continuity Methods
+
         /// <summary>
         /// Continuity Algo
         /// Return true for continuity failure detected.
