@@ -76,7 +76,7 @@ namespace AlgoInfSLS32A
         {
             // Only job process 2 writes anything. Any other value makes Run return without
             // touching the chip.
-            if (_parms.JobProcess == 2)
+            if (_parms.JobProcess == (int)InfSls32Algo.JobProgVerifyProcessSls32.SecureProgrammingVerify)
             {
                 // USB Type-C identities are turned away before any chip access, so an unsupported
                 // type costs no I2C traffic.

@@ -305,9 +305,9 @@ You can also enable the option to modify the META-data of each 'Arbitrary data o
             bool success = false;
             // An undefined state (0) is only an error when the job touches certificates, i.e. job
             // process 2 or 3.
-            if (Convert.ToInt32(CertificateState) == 0)
+            if (CertificateState == CertificateLcso.LcsoUndefinedState)
             {
-                if (Convert.ToInt32(JobProcessEnum) == 2 || Convert.ToInt32(JobProcessEnum) == 3)
+                if (Convert.ToInt32(JobProcessEnum) == (int)JobProgVerifyProcessSls32.SecureProgrammingVerify || Convert.ToInt32(JobProcessEnum) == (int)JobProgVerifyProcessSls32.SecureVerifyOnly)
                 {
                     errors.Add(new DataIO.Viper.DriverInterface.Driver.DriverValidationError(DataIO.Viper.DriverInterface.Driver.ValidationErrorCode.CertificateStateNotSelected,
                     string.Format("Please define a state for the OEM Certificate Data slot.")));

@@ -335,7 +335,7 @@ You can also enable the option to modify the META-data of each 'Arbitrary data o
 
             // The state is only required when a certificate job process is chosen. Data-only jobs
             // may leave it undefined.
-            if (Convert.ToInt32(CertificateState) == (int)CertificateLcso.LcsoUndefinedState)
+            if (CertificateState == CertificateLcso.LcsoUndefinedState)
             {
                 if ((Convert.ToInt32(JobProcessEnum) == (int)JobProgVerifyProcessSls32.SecureProgrammingVerify) || 
                     (Convert.ToInt32(JobProcessEnum) == (int)JobProgVerifyProcessSls32.SecureVerifyOnly))

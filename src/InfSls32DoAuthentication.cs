@@ -33,7 +33,7 @@ namespace AlgoInfSLS32A
         public void Run()
         {
             // Only job process 2 sends the challenge and its signature to the appliance.
-            if (_parms.JobProcess == 2)
+            if (_parms.JobProcess == (int)InfSls32Algo.JobProgVerifyProcessSls32.SecureProgrammingVerify)
             {
                 RandomNumberGenerator.Fill(_i2CSls32Data.RndData);
                 int rndLength = _i2CSls32Data.RndData.Length;

@@ -33,7 +33,7 @@ namespace AlgoInfSLS32A
         public void Run()
         {
             // Runs only for job process 2 or 3.
-            if (_parms.JobProcess == 2 || _parms.JobProcess == 3)
+            if (_parms.JobProcess == (int)InfSls32Algo.JobProgVerifyProcessSls32.SecureProgrammingVerify || _parms.JobProcess == (int)InfSls32Algo.JobProgVerifyProcessSls32.SecureVerifyOnly)
             {
                 SLS32MetaDataObject meta;
                 _i2CSls32Data.ReadMetaData(out meta, _parms.DutId, 0xE0, 0xE1, "OEM Certificate");

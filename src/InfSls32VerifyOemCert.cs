@@ -97,7 +97,7 @@ namespace AlgoInfSLS32A
         public void Run()
         {
             // Runs only for job process 2 or 3; any other value makes this step do nothing.
-            if (_parms.JobProcess == 2 || _parms.JobProcess == 3)
+            if (_parms.JobProcess == (int)InfSls32Algo.JobProgVerifyProcessSls32.SecureProgrammingVerify || _parms.JobProcess == (int)InfSls32Algo.JobProgVerifyProcessSls32.SecureVerifyOnly)
             {
                 Console.WriteLine("------------------------------------------------------------------------------------------------");
                 Console.WriteLine("  *** DUT:{0} Verify OEM Certificate *** ", _parms.DutId);
