@@ -19,12 +19,12 @@ namespace AlgoInfSLS32A
     public class InfSls32DataObjectReadOperation : IProduceDataV3
     {
 
-        public InfSls32DataObjectReadOperation(IAlgoI2CApi api, SLS32Parameters parameters, InfSls32Data i2CSls32Data, InfSls32DataObjectOperation dataObjNumber)
+        public InfSls32DataObjectReadOperation(IAlgoI2CApi api, SLS32Parameters parameters, InfSls32Data i2CSls32Data, InfSls32DataObjectOperation dataObject)
         {
             _api = api;
             _parms = parameters;
             _i2CSls32Data = i2CSls32Data;
-            _dataObjNumber = dataObjNumber;
+            _dataObject = dataObject;
         }
 
         public void EndRange()
@@ -70,8 +70,8 @@ namespace AlgoInfSLS32A
                 0x00,                                           // Transmission protocol control - 2
                 0x00,                                           // Transmission protocol control - 3
                 0x06,                                           // Command: CMD_ReadObject
-                _dataObjNumber.AddressByte1,
-                _dataObjNumber.AddressByte2,
+                _dataObject.AddressByte1,
+                _dataObject.AddressByte2,
                 _i2CSls32Data.SecondByte(index),
                 _i2CSls32Data.LowByte(index),
                 _i2CSls32Data.SecondByte(pages),
@@ -82,7 +82,7 @@ namespace AlgoInfSLS32A
 
             // The helper replaces result. The null check below covers the case where it produces
             // no data.
-            _i2CSls32Data.WriteCommandReadMultiPagesRetry(out result, 0x80, commandData, (uint)16, _dataObjNumber.DataObjNumber, "Reading Data Object");
+            _i2CSls32Data.WriteCommandReadMultiPagesRetry(out result, 0x80, commandData, (uint)16, _dataObject.DataObjNumber, "Reading Data Object");
 
             // Check if we received something at all
             if (result == null)
@@ -99,7 +99,7 @@ namespace AlgoInfSLS32A
             {
                 // A reply longer than the request would overrun the slice buffer, so it is
                 // rejected.
-                throw new ViperException(ErrorCodes.UnexpectedResultLength, string.Format("Data object {1} length result is not a match. Length=0x{0:X4} ", result.Length, _dataObjNumber.DataObjNumber));
+                throw new ViperException(ErrorCodes.UnexpectedResultLength, string.Format("Data object {1} length result is not a match. Length=0x{0:X4} ", result.Length, _dataObject.DataObjNumber));
             }
         }
 
@@ -124,7 +124,7 @@ namespace AlgoInfSLS32A
         protected IAlgoI2CApi _api;
 
         // Sfyx device driver type definitions
-        protected InfSls32DataObjectOperation _dataObjNumber;
+        protected InfSls32DataObjectOperation _dataObject;
         protected InfSls32Data _i2CSls32Data;
 
         public bool Validate(System.Collections.ObjectModel.Collection<DriverValidationError> errors)

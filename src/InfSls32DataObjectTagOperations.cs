@@ -10,14 +10,14 @@ namespace AlgoInfSLS32A
     [Serializable]
     public class InfSls32DataObjectWriteOperationTag : InfSls32DataObjectWriteOperation, IConsumeDataV3
     {
-        public InfSls32DataObjectWriteOperationTag(IAlgoI2CApi api, SLS32Parameters parameters, InfSls32Data i2CSls32Data, InfSLS32DataObjectOperationTag dataObjNumber)
-            : base(api, parameters, i2CSls32Data, dataObjNumber)
+        public InfSls32DataObjectWriteOperationTag(IAlgoI2CApi api, SLS32Parameters parameters, InfSls32Data i2CSls32Data, InfSLS32DataObjectOperationTag dataObject)
+            : base(api, parameters, i2CSls32Data, dataObject)
         {
         }
 
         public new void BeginWrite(IMultiSlice slice)
         {
-            base.BeginWrite(((InfSLS32DataObjectOperationTag)_dataObjNumber).TaggedSlice(slice));
+            base.BeginWrite(((InfSLS32DataObjectOperationTag)_dataObject).TaggedSlice(slice));
         }
     }
 
@@ -27,14 +27,14 @@ namespace AlgoInfSLS32A
     [Serializable]
     public class InfSls32DataObjectReadOperationTag : InfSls32DataObjectReadOperation, IProduceDataV3
     {
-        public InfSls32DataObjectReadOperationTag(IAlgoI2CApi api, SLS32Parameters parameters, InfSls32Data i2CSls32Data, InfSLS32DataObjectOperationTag dataObjNumber)
-            : base(api, parameters, i2CSls32Data, dataObjNumber)
+        public InfSls32DataObjectReadOperationTag(IAlgoI2CApi api, SLS32Parameters parameters, InfSls32Data i2CSls32Data, InfSLS32DataObjectOperationTag dataObject)
+            : base(api, parameters, i2CSls32Data, dataObject)
         {
         }
 
         public new void Read(IMultiSlice dataSlice)
         {
-            base.Read(((InfSLS32DataObjectOperationTag)_dataObjNumber).UntaggedSlice(dataSlice));
+            base.Read(((InfSLS32DataObjectOperationTag)_dataObject).UntaggedSlice(dataSlice));
         }
     }
 
@@ -45,14 +45,14 @@ namespace AlgoInfSLS32A
     [Serializable]
     public class InfSls32DataObjectVerifyOperationTag : InfSls32DataObjectVerifyOperation, IConsumeDataV3
     {
-        public InfSls32DataObjectVerifyOperationTag(IAlgoI2CApi api, SLS32Parameters parameters, InfSls32Data i2CSls32Data, InfSLS32DataObjectOperationTag dataObjNumber)
-            : base(api, parameters, i2CSls32Data, dataObjNumber)
+        public InfSls32DataObjectVerifyOperationTag(IAlgoI2CApi api, SLS32Parameters parameters, InfSls32Data i2CSls32Data, InfSLS32DataObjectOperationTag dataObject)
+            : base(api, parameters, i2CSls32Data, dataObject)
         {
         }
 
         public new void BeginWrite(IMultiSlice slice)
         {
-            base.BeginWrite(((InfSLS32DataObjectOperationTag)_dataObjNumber).TaggedSlice(slice));
+            base.BeginWrite(((InfSLS32DataObjectOperationTag)_dataObject).TaggedSlice(slice));
         }
     }
 }

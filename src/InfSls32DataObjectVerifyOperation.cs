@@ -22,18 +22,18 @@ namespace AlgoInfSLS32A
     {
         protected static readonly DataIO.Logger.DAIOLogger Logger = DataIO.Logger.DAIOLogManager.GetCurrentClassLogger();
 
-        public InfSls32DataObjectVerifyOperation(IAlgoI2CApi api, SLS32Parameters parameters, InfSls32Data i2CSls32Data, InfSls32DataObjectOperation dataObjNumber)
+        public InfSls32DataObjectVerifyOperation(IAlgoI2CApi api, SLS32Parameters parameters, InfSls32Data i2CSls32Data, InfSls32DataObjectOperation dataObject)
         {
             _parms = parameters;
             _api = api;
             _i2CSls32Data = i2CSls32Data;
-            _dataObjNumber = dataObjNumber;
+            _dataObject = dataObject;
         }
         public long SliceSize { get { return _parms.PageSize; } }
         public void BeginWrite(IMultiSlice slice)
         {
             Console.WriteLine("   DUT{0} - Verify Operation at Obj {4} - BeginWrite: Size:0x{1:X}, Offset:0x{2:X} - BufferSize:0x{3:X} ",
-                              _parms.DutId, slice.NumberOfSlices, slice.SliceOffset, slice.Data.Length, _dataObjNumber.DataObjNumber);
+                              _parms.DutId, slice.NumberOfSlices, slice.SliceOffset, slice.Data.Length, _dataObject.DataObjNumber);
 
             long pages = slice.NumberOfSlices;
             long index = slice.SliceOffset;
@@ -51,8 +51,8 @@ namespace AlgoInfSLS32A
                 0x00,                                           // Transmission protocol control - 2
                 0x00,                                           // Transmission protocol control - 3
                 0x06,                                           // Command: CMD_ReadObject
-                _dataObjNumber.AddressByte1,
-                _dataObjNumber.AddressByte2,
+                _dataObject.AddressByte1,
+                _dataObject.AddressByte2,
                 _i2CSls32Data.SecondByte(index),
                 _i2CSls32Data.LowByte(index),
                 _i2CSls32Data.SecondByte(pages),
@@ -63,13 +63,13 @@ namespace AlgoInfSLS32A
 
             // The frame is 16 bytes. The helper is given 0x80 and returns only the object data in
             // result.
-            _i2CSls32Data.WriteCommandReadMultiPagesRetry(out result, 0x80, commandData, (uint)16, _dataObjNumber.DataObjNumber, "read data object");
+            _i2CSls32Data.WriteCommandReadMultiPagesRetry(out result, 0x80, commandData, (uint)16, _dataObject.DataObjNumber, "read data object");
 
             // The reply must contain exactly the requested number of bytes. A short reply is
             // treated as a failure, not compared against part of the slice.
             if (result.Length != pages)
             {
-                throw new ViperException(ErrorCodes.UnexpectedResultLength, string.Format("Data object {0} length result is not a match. Length=0x{1:X4} ", _dataObjNumber.DataObjNumber, result.Length));
+                throw new ViperException(ErrorCodes.UnexpectedResultLength, string.Format("Data object {0} length result is not a match. Length=0x{1:X4} ", _dataObject.DataObjNumber, result.Length));
             }
 
             // Only the first slice.Length bytes of the slice buffer are compared, because the
@@ -129,7 +129,7 @@ namespace AlgoInfSLS32A
         protected IAlgoI2CApi _api;
 
         // Sfyx device driver type definitions
-        protected InfSls32DataObjectOperation _dataObjNumber;
+        protected InfSls32DataObjectOperation _dataObject;
         protected InfSls32Data _i2CSls32Data;
         public virtual bool Test(Collection<DriverValidationError> errors) { return false; }
         public string Get(string msg) { return null; }

@@ -20,12 +20,12 @@ namespace AlgoInfSLS32A
     {
         protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
 
-        public InfSls32DataObjectWriteOperation(IAlgoI2CApi api, SLS32Parameters parameters, InfSls32Data i2CSls32Data, InfSls32DataObjectOperation dataObjNumber)
+        public InfSls32DataObjectWriteOperation(IAlgoI2CApi api, SLS32Parameters parameters, InfSls32Data i2CSls32Data, InfSls32DataObjectOperation dataObject)
         {
             _parms = parameters;
             _api = api;
             _i2CSls32Data = i2CSls32Data;
-            _dataObjNumber = dataObjNumber;
+            _dataObject = dataObject;
         }
 
         public long SliceSize { get { return _parms.PageSize; } }
@@ -37,7 +37,7 @@ namespace AlgoInfSLS32A
         public void BeginWrite(IMultiSlice slice)
         {
             Console.WriteLine("   DUT{0} - WriteOperation at Obj {4} - BeginWrite: Size:0x{1:X}, Offset:0x{2:X} - BufferSize:0x{3:X} ",
-                              _parms.DutId, slice.NumberOfSlices, slice.SliceOffset, slice.Data.Length, _dataObjNumber.DataObjNumber);
+                              _parms.DutId, slice.NumberOfSlices, slice.SliceOffset, slice.Data.Length, _dataObject.DataObjNumber);
 
             StringBuilder sb;
 
@@ -53,8 +53,8 @@ namespace AlgoInfSLS32A
             commandData[5] = 0x40;          // 2CMD Upper  0x40 Write CTO object
             commandData[6] = _i2CSls32Data.SecondByte(pages + 4);
             commandData[7] = _i2CSls32Data.LowByte(pages + 4);    
-            commandData[8] = _dataObjNumber.AddressByte1;
-            commandData[9] = _dataObjNumber.AddressByte2;
+            commandData[8] = _dataObject.AddressByte1;
+            commandData[9] = _dataObject.AddressByte2;
             // The offset is sent as two bytes, high byte first. For example, 0x0123 is sent as 01,
             // 23.
             commandData[10] = _i2CSls32Data.SecondByte(index);       // Index High incremented a page count
@@ -64,7 +64,7 @@ namespace AlgoInfSLS32A
 
             // The helper receives the address bytes, offset, raw slice data and length, and fills
             // result itself. The label is used in its messages.
-            _i2CSls32Data.WriteCommandWriteMultiPagesRetry(out result, _dataObjNumber.AddressByte1, _dataObjNumber.AddressByte2, (int)index, slice.Data, (uint)pages, _dataObjNumber.DataObjNumber, "writing Data Object");
+            _i2CSls32Data.WriteCommandWriteMultiPagesRetry(out result, _dataObject.AddressByte1, _dataObject.AddressByte2, (int)index, slice.Data, (uint)pages, _dataObject.DataObjNumber, "writing Data Object");
 
             sb = new StringBuilder();
             int j = 0;
@@ -137,7 +137,7 @@ namespace AlgoInfSLS32A
         // Sfyx device driver type definitions
         protected readonly InfSls32Data _i2CSls32Data;
 
-        protected readonly InfSls32DataObjectOperation _dataObjNumber;
+        protected readonly InfSls32DataObjectOperation _dataObject;
         public virtual bool Test(Collection<DriverValidationError> errors) { return false; }
         public string Get(string msg) { return null; }
         public string Put(string cmd) { return null; }

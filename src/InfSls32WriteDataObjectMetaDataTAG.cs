@@ -22,7 +22,7 @@ namespace AlgoInfSLS32A
         private SLS32Parameters _parms;
         private IAlgoI2CApi _api;
         private readonly InfSls32Data _i2CSls32Data;
-        private readonly InfSLS32DataObjectOperationTag _dataObjNumber;
+        private readonly InfSLS32DataObjectOperationTag _dataObject;
         private readonly string _name;
         protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
 
@@ -32,42 +32,42 @@ namespace AlgoInfSLS32A
         /// <param name="api">The access of I2C API</param>
         /// <param name="parameters">The SLS32 Parameters</param>
         /// <param name="i2CSls32Data">The data structure for Infineon SLS32 I2C </param>
-        /// <param name="dataObjNumber">Data object structure</param>
-        public InfSls32WriteDataObjectMetaDataTag(IAlgoI2CApi api, SLS32Parameters parameters, InfSls32Data i2CSls32Data, InfSLS32DataObjectOperationTag dataObjNumber)
+        /// <param name="dataObject">Data object structure</param>
+        public InfSls32WriteDataObjectMetaDataTag(IAlgoI2CApi api, SLS32Parameters parameters, InfSls32Data i2CSls32Data, InfSLS32DataObjectOperationTag dataObject)
         {
             _parms = parameters;
             _api = api;
             _i2CSls32Data = i2CSls32Data;
-            _dataObjNumber = dataObjNumber;
+            _dataObject = dataObject;
             Enabled = true;
 
-            _name = string.Format("Write META Data for Data Object {0}", _dataObjNumber.DataObjNumber);
+            _name = string.Format("Write META Data for Data Object {0}", _dataObject.DataObjNumber);
         }
 
         public void Run()
         {
-            if (_dataObjNumber.EnableModifyStateAndChangeAccessCondition)
+            if (_dataObject.EnableModifyStateAndChangeAccessCondition)
             {
-                SLS32MetaDataObject second;
-                _i2CSls32Data.ReadMetaData(out second, _parms.DutId, _dataObjNumber.AddressByte1, _dataObjNumber.AddressByte2, string.Format("Data Object {0}", _dataObjNumber.DataObjNumber));
+                SLS32MetaDataObject metaData;
+                _i2CSls32Data.ReadMetaData(out metaData, _parms.DutId, _dataObject.AddressByte1, _dataObject.AddressByte2, string.Format("Data Object {0}", _dataObject.DataObjNumber));
 
                 // The lifecycle state can only be raised. If the chip already holds a higher LcsO
                 // than the setting, the step fails before writing anything.
-                if (second.Lcso > (byte)_dataObjNumber.ValueLcso)
+                if (metaData.Lcso > (byte)_dataObject.ValueLcso)
                 {
-                    Logger.Debug(string.Format(" LcsO from chip:{0} - LcsO from setting:{1}", second.Lcso, (byte)_dataObjNumber.ValueLcso));
-                    throw new ViperException(ErrorCodes.FailFunctionalTest, string.Format("Dut {0}: Life Cycle Status of arbitrary data object {1} in chip is higher than desired setting  {0} - ErrorCode:{1:X2}", _parms.DutId, _dataObjNumber.DataObjNumber));
+                    Logger.Debug(string.Format(" LcsO from chip:{0} - LcsO from setting:{1}", metaData.Lcso, (byte)_dataObject.ValueLcso));
+                    throw new ViperException(ErrorCodes.FailFunctionalTest, string.Format("Dut {0}: Life Cycle Status of arbitrary data object {1} in chip is higher than desired setting  {0} - ErrorCode:{1:X2}", _parms.DutId, _dataObject.DataObjNumber));
                 }
 
                 byte[] racByte;
-                _i2CSls32Data.TranslateStateStringToByte(out racByte, _dataObjNumber.ReadAccessCondition, _dataObjNumber.DataObjNumber, "Read Access Condition");
+                _i2CSls32Data.TranslateStateStringToByte(out racByte, _dataObject.ReadAccessCondition, _dataObject.DataObjNumber, "Read Access Condition");
                 byte[] cacByte;
-                _i2CSls32Data.TranslateStateStringToByte(out cacByte, _dataObjNumber.ChangeAccessCondition, _dataObjNumber.DataObjNumber, "Change Access Condition");
+                _i2CSls32Data.TranslateStateStringToByte(out cacByte, _dataObject.ChangeAccessCondition, _dataObject.DataObjNumber, "Change Access Condition");
                 // Reading the error register here clears any earlier error, so a failure after the
                 // write reflects only this command.
                 _i2CSls32Data.CheckErrorRegister(" Write META Data - Pre-Check");
 
-                WriteMetaData(racByte, cacByte, (byte)_dataObjNumber.ValueLcso, _dataObjNumber.AddressByte1, _dataObjNumber.AddressByte2);
+                WriteMetaData(racByte, cacByte, (byte)_dataObject.ValueLcso, _dataObject.AddressByte1, _dataObject.AddressByte2);
             }
         }
 
@@ -101,13 +101,13 @@ namespace AlgoInfSLS32A
         public bool Validate(System.Collections.ObjectModel.Collection<DriverValidationError> errors)
         {
             // Returns true when either access condition has an error.
-            bool bIsValid = _i2CSls32Data.ValidateCustomerSettings(ref errors, _dataObjNumber.ReadAccessCondition, _dataObjNumber.DataObjNumber, "Read Access Condition");
-            if (_i2CSls32Data.ValidateCustomerSettings(ref errors, _dataObjNumber.ChangeAccessCondition, _dataObjNumber.DataObjNumber, "Change Access Condition") == true)
+            bool errorFound = _i2CSls32Data.ValidateCustomerSettings(ref errors, _dataObject.ReadAccessCondition, _dataObject.DataObjNumber, "Read Access Condition");
+            if (_i2CSls32Data.ValidateCustomerSettings(ref errors, _dataObject.ChangeAccessCondition, _dataObject.DataObjNumber, "Change Access Condition") == true)
             {
-                bIsValid = true;
+                errorFound = true;
             }
 
-            return bIsValid;
+            return errorFound;
         }
 
         public bool Test(System.Collections.ObjectModel.Collection<DriverValidationError> errors)
@@ -216,8 +216,8 @@ namespace AlgoInfSLS32A
             message[CmdWriteMetadata.Length + 5] = 0x00;
 
             StringBuilder sb = new StringBuilder();
-            foreach (byte aa in message)
-                sb.Append(string.Format("{0:X2} ", aa));
+            foreach (byte b in message)
+                sb.Append(string.Format("{0:X2} ", b));
 
             byte[] recvAlive;
             byte StatusWord;
@@ -236,8 +236,8 @@ namespace AlgoInfSLS32A
             if (recvAlive[0] == 0xFF)
             {
                 Logger.Info("   DUT{0} - Write META Data ERROR - CMD: {1}  ", _parms.DutId, sb.ToString());
-                byte aa = _i2CSls32Data.CheckErrorRegister(" Write META Data ");
-                throw new ViperException(ErrorCodes.FailFunctionalTest, string.Format("Failed to write the META DATA - Check your META data settings or chip is alread locked: {0} - ErrorCode:{1:X2}", sb.ToString(), aa));
+                byte errorCode = _i2CSls32Data.CheckErrorRegister(" Write META Data ");
+                throw new ViperException(ErrorCodes.FailFunctionalTest, string.Format("Failed to write the META DATA - Check your META data settings or chip is alread locked: {0} - ErrorCode:{1:X2}", sb.ToString(), errorCode));
             }
         }
     }
