@@ -321,7 +321,7 @@ namespace AlgoInfSLS32A {
             buffer[length - 1] = (byte)(calculatedCrc & 0xFF);
             buffer[length - 2] = (byte)((calculatedCrc >> 8) & 0xFF);
 
-            uint readFlfoCount = 0;
+            uint readFifoCount = 0;
             // Up to 7 sends of the same frame; only the last attempt throws, earlier failures just
             // resend. The method itself always returns false, so callers look at 'result' (null
             // when no attempt succeeded).
@@ -330,7 +330,7 @@ namespace AlgoInfSLS32A {
                 _api.WriteFifoData(0x80, buffer, length, 0, 0);
 
                 // Wait for the return
-                if (CheckDeviceBusy(out readFlfoCount, _api, delay)) {
+                if (CheckDeviceBusy(out readFifoCount, _api, delay)) {
                     
                     if (cmdAttempt == 0) {
                         throw new ViperException(CurrentErrorCode,
@@ -340,7 +340,7 @@ namespace AlgoInfSLS32A {
                     Console.WriteLine(" ---- CMD Retry - {0} !!! ", cmdAttempt);
                 }
                 else {
-                    var response = _api.ReadFifoData(0x80, readFlfoCount, 0, 0);
+                    var response = _api.ReadFifoData(0x80, readFifoCount, 0, 0);
                     if (!response.Fail) {
                         if (ExtractResultFromFrame(out buffer1, out ptcr1, response)) {
                             if (cmdAttempt == 0) {
@@ -390,8 +390,8 @@ namespace AlgoInfSLS32A {
         /// </summary>
         public bool WriteCommandReadMultiPagesRetry(out byte[] retBuffer, byte addr, byte[] buffer, uint length,byte dataObjectNumber, string error) {
 
-            byte[] result1 = null;
-            byte[] result2 = null;
+            byte[] objectData = null;
+            byte[] packet = null;
             bool retrieveCompleted = false;
 
             // Loop for retries
@@ -406,7 +406,7 @@ namespace AlgoInfSLS32A {
                 
                 // The whole request is sent again for each attempt; partial data from an earlier
                 // attempt is not reused.
-                result1 = null;
+                objectData = null;
                 retrieveCompleted = false;
                 WriteCommandReadMultiPages(0x80, buffer, (uint) buffer.Length);
 
@@ -415,7 +415,7 @@ namespace AlgoInfSLS32A {
                 while (!retrieveCompleted) {
 
                     // A packet that is not read in this pass leaves no payload behind.
-                    result2 = null;
+                    packet = null;
                     uint readFifoCount;
                     if (CheckDeviceBusy(out readFifoCount, _api, 10000)) {
                         // Wait for chip response timeout!"
@@ -428,8 +428,8 @@ namespace AlgoInfSLS32A {
                     else {
                         response = _api.ReadFifoData(0x80, readFifoCount, 0, 0);
                         if (!response.Fail) {
-                            if (!ExtractResultFromFrame(out result2, out ptcr, response)) {
-                                if ((result2 == null) && (cmdAttempt == 0)) {
+                            if (!ExtractResultFromFrame(out packet, out ptcr, response)) {
+                                if ((packet == null) && (cmdAttempt == 0)) {
                                     throw new ViperException(ErrorCodes.ExternalFail,
                                         string.Format("Framing Error in {0} - {1}", error, response.ResponseString));
                                 }
@@ -457,68 +457,68 @@ namespace AlgoInfSLS32A {
 
                     // A missing payload ends the packet loop and the outer loop moves to the next
                     // attempt.
-                    if (result2 == null) {
+                    if (packet == null) {
                         break;
                     }
 
                     var dataObjectLength = 0;
                     // ptcr 0x00 is an unchained reply: byte 0 is the status, bytes 2-3 the
                     // big-endian object length and the data starts at byte 4. A non-zero status
-                    // leaves result1 null, so the next attempt sends the request again.
+                    // leaves objectData null, so the next attempt sends the request again.
                     if (ptcr == 0x00) {
                         retrieveCompleted = true;
-                        if (result2[0] == 0x00) {
+                        if (packet[0] == 0x00) {
                             // No chaining - Status must be 0
-                            dataObjectLength = result2[3];
-                            dataObjectLength |= (result2[2] << 8);
+                            dataObjectLength = packet[3];
+                            dataObjectLength |= (packet[2] << 8);
                             Console.WriteLine(" WriteCommandReadMultiPagesRetry: No chaining; Result length {0} ",
                                 dataObjectLength);
                             // The buffer is sized from the stated object length, so the copy needs
                             // the packet to hold no more than that length plus 4 bytes.
-                            result1 = new byte[dataObjectLength];
-                            Array.Copy(result2, 4, result1, 0, result2.Length - 4);
-                            resultOffset += result2.Length - 4;
+                            objectData = new byte[dataObjectLength];
+                            Array.Copy(packet, 4, objectData, 0, packet.Length - 4);
+                            resultOffset += packet.Length - 4;
                         }
                     }
                     else {
                         // ptcr 0x01 opens a chain; its header has the same layout as an unchained
                         // reply and it carries the first 267 data bytes (271 minus the 4-byte
                         // header).
-                        if ((ptcr == 0x01) && (result2.Length == responseMaxLength - 1)) {
+                        if ((ptcr == 0x01) && (packet.Length == responseMaxLength - 1)) {
                             // First packet of chain; Status 0
                             Console.WriteLine(
                                 " WriteCommandReadMultiPagesRetry: First packet of chain; Status {0} - Packet Length: {1} ",
-                                result2[0], result2.Length);
+                                packet[0], packet.Length);
 
-                            if (result2[0] == 0x00) {
+                            if (packet[0] == 0x00) {
                                 // First packet of chain; Status 0
-                                dataObjectLength = result2[3];
-                                dataObjectLength |= (result2[2] << 8);
+                                dataObjectLength = packet[3];
+                                dataObjectLength |= (packet[2] << 8);
                                 Console.WriteLine(
                                     " WriteCommandReadMultiPagesRetry: First packet of chain; Data length {0} ",
                                     dataObjectLength);
-                                result1 = new byte[dataObjectLength];
-                                Array.Copy(result2, 4, result1, 0, result2.Length - 4);
-                                resultOffset += result2.Length - 4;
+                                objectData = new byte[dataObjectLength];
+                                Array.Copy(packet, 4, objectData, 0, packet.Length - 4);
+                                resultOffset += packet.Length - 4;
 
                                 }
                         }
                         else {
                             // ptcr 0x02 packets carry 271 data bytes each and are appended at the
                             // running offset.
-                            if ((ptcr == 0x02) && (result2.Length == (responseMaxLength - 1))) {
+                            if ((ptcr == 0x02) && (packet.Length == (responseMaxLength - 1))) {
                                 // Intermediate packet of chain
                                 Console.WriteLine(
                                     " WriteCommandReadMultiPagesRetry: Intermediate packet of chain; Length: {0} ",
-                                    result2.Length);
+                                    packet.Length);
 
                                 // Without a valid first packet nothing is stored, but the offset
                                 // still moves so that later packets keep their positions.
-                                if (result1 != null) {
-                                    Array.Copy(result2, 0, result1, resultOffset, result2.Length);
+                                if (objectData != null) {
+                                    Array.Copy(packet, 0, objectData, resultOffset, packet.Length);
                                 }
 
-                                resultOffset += result2.Length;
+                                resultOffset += packet.Length;
                             }
                             else {
                                 // ptcr 0x04 ends the chain whatever its size; the assembled object
@@ -527,13 +527,13 @@ namespace AlgoInfSLS32A {
                                     // Last packet of chain
                                     Console.WriteLine(
                                         " WriteCommandReadMultiPagesRetry: Last packet of chain; Length {0} ",
-                                        result2.Length);
+                                        packet.Length);
 
-                                    if (result1 != null) {
-                                        Array.Copy(result2, 0, result1, resultOffset, result2.Length);
+                                    if (objectData != null) {
+                                        Array.Copy(packet, 0, objectData, resultOffset, packet.Length);
                                     }
 
-                                    resultOffset += result2.Length;
+                                    resultOffset += packet.Length;
                                     retrieveCompleted = true;
 
                                 }
@@ -543,14 +543,14 @@ namespace AlgoInfSLS32A {
                 }
 
                 // Success needs the whole reply and a buffer allocated from a header with status 0.
-                if (retrieveCompleted && (result1 != null)) {
+                if (retrieveCompleted && (objectData != null)) {
                     //Success - Break while loop
                     break;
                 }
             }
             Console.WriteLine(" WriteCommandReadMultiPagesRetry: Done ");
 
-            retBuffer = result1;
+            retBuffer = objectData;
 
             return false;
         }
@@ -563,7 +563,7 @@ namespace AlgoInfSLS32A {
         public bool WriteCommandWriteMultiPagesRetry(out byte[] retValue, byte objectRange, byte objectAddress, int objectOffset, byte[] buffer, uint length,byte dataObjectNumber, string error ) {
             const byte pageAddress = 0x80;
 
-            byte[] result2 = null;
+            byte[] reply = null;
             uint readFifoCount=0;
             bool writeCompleted = false;
 
@@ -612,8 +612,8 @@ namespace AlgoInfSLS32A {
                         response = _api.ReadFifoData(pageAddress, readFifoCount, 0, 0);
                         if (!response.Fail) {
                             byte ptcr = 0xFF;
-                            if (!ExtractResultFromFrame(out result2, out ptcr, response)) {
-                                if ((result2 == null) && (cmdAttempt == 0)) {
+                            if (!ExtractResultFromFrame(out reply, out ptcr, response)) {
+                                if ((reply == null) && (cmdAttempt == 0)) {
                                     throw new ViperException(ErrorCodes.ExternalFail,
                                         string.Format("Frame Error in {0} - {1}", error, response.ResponseString));
                                 }
@@ -698,8 +698,8 @@ namespace AlgoInfSLS32A {
                             response = _api.ReadFifoData(pageAddress, readFifoCount, 0, 0);
                             if (!response.Fail) {
                                 byte ptcr = 0xFF;
-                                if (!ExtractResultFromFrame(out result2, out ptcr, response)) {
-                                    if ((result2 == null) && (cmdAttempt == 0)) {
+                                if (!ExtractResultFromFrame(out reply, out ptcr, response)) {
+                                    if ((reply == null) && (cmdAttempt == 0)) {
                                         throw new ViperException(ErrorCodes.ExternalFail,
                                             string.Format("Frame Error in {0} - {1}", error, response.ResponseString));
                                     }
@@ -725,14 +725,14 @@ namespace AlgoInfSLS32A {
 
                 // The attempt counts as successful only when the chip returned a payload of two
                 // bytes or more.
-                if (result2 != null && result2.Length >= 2) {
+                if (reply != null && reply.Length >= 2) {
                     //Success - Break while Loop 
                     break;
                 }
             }
             WriteControlFrame();
 
-            retValue = result2;
+            retValue = reply;
 
             return false;
         }
@@ -1085,14 +1085,14 @@ namespace AlgoInfSLS32A {
             while (offset < metaDataLength && !failure) {
                 // Every entry needs at least two bytes, and its value bytes must all be present,
                 // or indexing past the end throws.
-                var tag1 = metaData[offset++];
-                var tag2 = metaData[offset++];
+                var tag = metaData[offset++];
+                var length = metaData[offset++];
 
-                switch (tag1) {
+                switch (tag) {
                     case 0xC0:
                         // The life-cycle entry must have length 1; any other length fails the
                         // parse.
-                        if (tag2 == 0x01) {
+                        if (length == 0x01) {
                             MetaDataObject.Lcso = (metaData[offset++]);
                             MetaDataObject.LcsoString = TranslateAccessState(MetaDataObject.Lcso);
                             returnString += $"LcsO = {MetaDataObject.LcsoString}, ";
@@ -1104,8 +1104,8 @@ namespace AlgoInfSLS32A {
                         break;
                     case 0xC4:
                         returnString += "Max Size of Data Object = 0x";
-                        MetaDataObject.Size = new byte[tag2];
-                        for (var i = 0; i < tag2; i++) {
+                        MetaDataObject.Size = new byte[length];
+                        for (var i = 0; i < length; i++) {
                             MetaDataObject.Size[i] = (metaData[offset++]);
                             returnString += $"{MetaDataObject.Size[i]:X2}";
                         }
@@ -1113,18 +1113,18 @@ namespace AlgoInfSLS32A {
                         break;
                     case 0xC5:
                         returnString += "Used Size of Data Object = 0x";
-                        var tempByteArray2 = new byte[tag2];
-                        for (var i = 0; i < tag2; i++) {
-                            tempByteArray2[i] = (metaData[offset++]);
-                            returnString += $"{tempByteArray2[i]:X2}";
+                        var usedSize = new byte[length];
+                        for (var i = 0; i < length; i++) {
+                            usedSize[i] = (metaData[offset++]);
+                            returnString += $"{usedSize[i]:X2}";
                         }
                         returnString += ", ";
-                        MetaDataObject.UsedSize = tempByteArray2;
+                        MetaDataObject.UsedSize = usedSize;
                         break;
                     case 0xD0:
                         returnString += "Change Access Condition: ";
-                        MetaDataObject.ChangeAccessCondition = new byte[tag2];
-                        for (var i = 0; i < tag2; i++) {
+                        MetaDataObject.ChangeAccessCondition = new byte[length];
+                        for (var i = 0; i < length; i++) {
                             MetaDataObject.ChangeAccessCondition[i] = (metaData[offset++]);
                             returnString += $"{TranslateMetaData(MetaDataObject.ChangeAccessCondition[i])} ";
                         }
@@ -1132,19 +1132,19 @@ namespace AlgoInfSLS32A {
                         break;
                     case 0xD1:
                         returnString += "Read Access Condition: ";
-                        var tempByteArray3 = new byte[tag2];
-                        for (var i = 0; i < tag2; i++) {
-                            tempByteArray3[i] = (metaData[offset++]);
-                            returnString += $"{TranslateMetaData(tempByteArray3[i])} ";
+                        var readAccess = new byte[length];
+                        for (var i = 0; i < length; i++) {
+                            readAccess[i] = (metaData[offset++]);
+                            returnString += $"{TranslateMetaData(readAccess[i])} ";
                         }
                         returnString += ", ";
-                        MetaDataObject.ReadAccessCondition = tempByteArray3;
+                        MetaDataObject.ReadAccessCondition = readAccess;
                         break;
                     case 0xD2:
                         returnString += "Delete Access Condition: ";
                         // Delete conditions are only written into the summary and are not stored
                         // in MetaDataObject.
-                        for (var i = 0; i < tag2; i++) {
+                        for (var i = 0; i < length; i++) {
                             returnString += $"{TranslateMetaData(metaData[offset++])} ";
                         }
                         returnString += ", ";
