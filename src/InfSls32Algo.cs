@@ -245,13 +245,13 @@ You can also enable the option to modify the META-data of each 'Arbitrary data o
             this.PreRegionOperations.Add(new InfSls32DoAuthentication(this.I2CApi, Parameters, this.InfSls32Data));
 
             // This one dictionary instance is shared by all 32 data slots.
-            IDictionary<string, string> byteArray = new Dictionary<string, string>();
-            byteArray.Add("IsDataAlgoBound", "true");
-            byteArray.Add("RunConsumeOperationSerial", "true");
+            IDictionary<string, string> regionFeatures = new Dictionary<string, string>();
+            regionFeatures.Add("IsDataAlgoBound", "true");
+            regionFeatures.Add("RunConsumeOperationSerial", "true");
 
             // Slots are numbered from 1 and their object IDs run from 0xD0 upwards, so 32 objects
             // give 0xD0 to 0xEF.
-            for (int i = 0; i < (DataObjectCount); i++)
+            for (int i = 0; i < DataObjectCount; i++)
             {
                 this.DataSlot.Add(new InfSls32DataObjectOperation(
                     string.Format("Arbitrary data object {0}", i + 1),
@@ -262,9 +262,9 @@ You can also enable the option to modify the META-data of each 'Arbitrary data o
                     1,                          // Pages 
                     false,                      // for serial programming reserved
                     0,                          // 0 = for slices
-                    byteArray,
+                    regionFeatures,
                     (byte)(i + 1),              // Slot (Logical sector)
-                    (byte)0xF1,                 // In Hex: 0xf1
+                    0xF1,                       // In Hex: 0xf1
                     (byte)(0xD0 + i)));         // In Hex: 0xd0 (208 - Dec)
 
                 this.MemoryRegions.Add(this.DataSlot[i]);

@@ -186,7 +186,7 @@ You can also enable the option to modify the META-data of each 'Arbitrary data o
                 DutId = DutId,
                 JobProcess = Convert.ToInt32(JobProcessEnum),
                 DataObjectCount = DataObjectCount,
-                DataObjectCount2 = DataObjectCountType2,
+                DataObjectCountType2 = DataObjectCountType2,
                 RootCaCertificateCount = RootCaCertificateCount,
                 CertificateSize = CertificateSize,
             };
@@ -206,11 +206,11 @@ You can also enable the option to modify the META-data of each 'Arbitrary data o
 
             // Region Features
 
-            IDictionary<string, string> Dict = new Dictionary<string, string>();
-            // Dict is one shared instance passed to every region, so changing it affects every
-            // region.
-            Dict.Add("IsDataAlgoBound", "true");        // this must be True, allowing to override call back
-            Dict.Add("RunConsumeOperationSerial", "true");
+            IDictionary<string, string> regionFeatures = new Dictionary<string, string>();
+            // regionFeatures is one shared instance passed to every region, so changing it affects
+            // every region.
+            regionFeatures.Add("IsDataAlgoBound", "true");        // this must be True, allowing to override call back
+            regionFeatures.Add("RunConsumeOperationSerial", "true");
 
             // create object Data Slot - CTO built objects
             byte sequence = 1;
@@ -227,9 +227,9 @@ You can also enable the option to modify the META-data of each 'Arbitrary data o
                                                             minSubRangeSize: 1,
                                                             singleImagePerRegion: false,
                                                             memoryMapOffset: 0,
-                                                            regionFeature: Dict,
-                                                            dataObjNumber: (byte)(sequence),
-                                                            addr1: (byte)(0xF1),
+                                                            regionFeature: regionFeatures,
+                                                            dataObjNumber: sequence,
+                                                            addr1: 0xF1,
                                                             addr2: (byte)(0xD0 + k)));
 
                 // Because sequence starts at 1 and one region is added per pass, sequence-1 is
@@ -263,9 +263,9 @@ You can also enable the option to modify the META-data of each 'Arbitrary data o
                                                             minSubRangeSize: 1,
                                                             singleImagePerRegion: false,
                                                             memoryMapOffset: 0,
-                                                            regionFeature: Dict,
+                                                            regionFeature: regionFeatures,
                                                             dataObjNumber: (byte)(sequence + DataSlot.Count),
-                                                            addr1: (byte)(0xF1),
+                                                            addr1: 0xF1,
                                                             addr2: (byte)(0xE0 + k)));
 
                 // Here sequence-1 indexes DataSlotTag, not DataSlot.
@@ -291,9 +291,9 @@ You can also enable the option to modify the META-data of each 'Arbitrary data o
                                                             minSubRangeSize: 1,
                                                             singleImagePerRegion: true,
                                                             memoryMapOffset: 0,
-                                                            regionFeature: Dict,
+                                                            regionFeature: regionFeatures,
                                                             dataObjNumber: (byte)(sequence + DataSlot.Count),
-                                                            addr1: (byte)(0xE0),
+                                                            addr1: 0xE0,
                                                             addr2: (byte)(0xE8 + (k * 7))));
 
                 // These slots are created with singleImagePerRegion true, unlike the arbitrary

@@ -65,7 +65,7 @@ namespace AlgoInfSLS32A
             if (_parms.JobProcess == 0xFF)
 			{
                 Logger.Info(" DUT{0}:   ****  Read META data, Cert, Arbi-Type 1 & 2, Root CA Cert **** ", _parms.DutId);
-                Logger.Info(" DUT{0}:   ****  Count: {1}, {2}, {3} **** ", _parms.DutId, _parms.DataObjectCount, _parms.DataObjectCount2, _parms.RootCaCertificateCount);
+                Logger.Info(" DUT{0}:   ****  Count: {1}, {2}, {3} **** ", _parms.DutId, _parms.DataObjectCount, _parms.DataObjectCountType2, _parms.RootCaCertificateCount);
                 _i2CSls32Data.ReadMetaData(_parms.DutId, 0xE0, 0xE0, "Vendor Certificate");
                 _i2CSls32Data.ReadMetaData(_parms.DutId, 0xE0, 0xE1, "OEM Certificate");
 
@@ -77,7 +77,7 @@ namespace AlgoInfSLS32A
                     _i2CSls32Data.ReadMetaData(_parms.DutId, 0xF1, (byte)(temp), $"Data Object Type 1 {i + 1}");
                 }
 
-                for (int i = 0; i < _parms.DataObjectCount2; i++)            // If Count is 0, skip
+                for (int i = 0; i < _parms.DataObjectCountType2; i++)            // If Count is 0, skip
                 {
                     // Type 2 data objects start at 224 (0xE0), so a count of 2 reads 0xE0 and
                     // 0xE1; the byte cast wraps any count above 32.

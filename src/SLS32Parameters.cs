@@ -45,7 +45,7 @@ namespace AlgoInfSLS32A
 			JobProcess = 0;
 
             this.DataObjectCount = 0;
-            this.DataObjectCount2 = 0;
+            this.DataObjectCountType2 = 0;
 
             this.CertificateSize = 1024;
         }
@@ -56,7 +56,7 @@ namespace AlgoInfSLS32A
         /// Number of data objects on the chip
         /// </summary>
         public long DataObjectCount { get; set; }
-        public long DataObjectCount2 { get; set; }
+        public long DataObjectCountType2 { get; set; }
 
         public long RootCaCertificateCount { get; set; }
 
