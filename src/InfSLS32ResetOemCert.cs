@@ -47,8 +47,7 @@ namespace AlgoInfSLS32A
                 // bytes, so CertificateSize and OemCertData must be at least 1024.
                 for (Byte i = 0; i < 64; i++)
                 {
-                    pages[i] = i;
-                    pages[i]++;
+                    pages[i] = (Byte)(i + 1);
                 }
 
                 Array.Clear(_i2CSls32Data.OemCertData, 0, _parms.CertificateSize);
@@ -137,7 +136,7 @@ namespace AlgoInfSLS32A
                     else
                     {
                         //Last Page so the pageLength becomes lesser
-                        pageLength = (Int16)iCertLength + 1;
+                        pageLength = iCertLength + 1;
                         cmdWriteCert = new byte[pageLength + 5];
                         cmdWriteCert[3] = 0x04;
                         Array.Copy(_i2CSls32Data.OemCertData, iCertIndex, cmdWriteCert, 4, pageLength - 1);
@@ -175,13 +174,9 @@ namespace AlgoInfSLS32A
                         if (dataLen > 0)
                         {
                             StringBuilder sb = new StringBuilder();
-                            int i = 0;
-                            int j = 0;
-                            while (j < dataLen)
+                            for (int i = 0; i < dataLen; i++)
                             {
-                                sb.Append(j < (dataReceived.Length - 1) ? String.Format("{0:X2}-", dataReceived[i]) : String.Format("{0:X2}", dataReceived[i]));
-                                j++;
-                                i++;
+                                sb.Append(i < (dataReceived.Length - 1) ? String.Format("{0:X2}-", dataReceived[i]) : String.Format("{0:X2}", dataReceived[i]));
                             }
                             Console.WriteLine(" Erase OEM Certificate result {0} ", sb);
                         }

@@ -44,8 +44,7 @@ namespace AlgoInfSLS32A
         public bool Validate(Collection<DriverValidationError> errors)
         {
             //No validation - to speed up the whole process we do not invalidate
-            bool result = false;
-            return result;
+            return false;
         }
 
         public bool Test(Collection<DriverValidationError> errors)
@@ -86,7 +85,7 @@ namespace AlgoInfSLS32A
                 }
 
                 SLS32MetaDataObject meta;
-                _i2CSls32Data.ReadMetaData(out meta, _parms.DutId, (byte)0xE0, 0xE1, "OEM Certificate");
+                _i2CSls32Data.ReadMetaData(out meta, _parms.DutId, 0xE0, 0xE1, "OEM Certificate");
 
                 // A lifecycle state of 7 or above means the data slot is locked, so the write
                 // would be refused. Stopping here avoids a half-done transfer.
@@ -112,7 +111,7 @@ namespace AlgoInfSLS32A
                         // signature, certificate. BitConverter writes these in host byte order,
                         // little-endian on the usual platform. For example, a 32-byte random gives
                         // 20-00.
-                        byte[] vendorDataToProcess = System.Linq.Enumerable.ToArray(Enumerable.Concat(Enumerable.Concat(Enumerable.Concat(Enumerable.Concat(Enumerable.Concat(BitConverter.GetBytes(rndLen), BitConverter.GetBytes(sigLen)), BitConverter.GetBytes(0x00000000)), _i2CSls32Data.RndData), _i2CSls32Data.SigData), rawVendorCertificate));
+                        byte[] vendorDataToProcess = BitConverter.GetBytes(rndLen).Concat(BitConverter.GetBytes(sigLen)).Concat(BitConverter.GetBytes(0x00000000)).Concat(_i2CSls32Data.RndData).Concat(_i2CSls32Data.SigData).Concat(rawVendorCertificate).ToArray();
                         string byteString = BitConverter.ToString(vendorDataToProcess);
 
                         System.Console.WriteLine(" DUT:{0} - RndSz[2] - SigSz[2] - Flags[4] - Rnd(RndSz) - Signature(SigSz) - Vendor Certificate(xxx): {1:X} ", _parms.DutId, byteString);
@@ -314,10 +313,9 @@ namespace AlgoInfSLS32A
                             if (bytesReceived != 0)
                             {
                                 StringBuilder stringBuilderResult = new StringBuilder();
-                                for (var i = 0; i < bytesReceived;)
+                                for (var i = 0; i < bytesReceived; i++)
                                 {
                                     stringBuilderResult.Append(i < result.Length - 1 ? string.Format("{0:X2}-", result[i]) : string.Format("{0:X2}", result[i]));
-                                    i++;
                                 }
                                 System.Console.WriteLine(" Write result {0} ", stringBuilderResult);
                             }

@@ -82,7 +82,7 @@ namespace AlgoInfSLS32A
 
             // The helper replaces result. The null check below covers the case where it produces
             // no data.
-            _i2CSls32Data.WriteCommandReadMultiPagesRetry(out result, 0x80, commandData, (uint)16, _dataObject.DataObjNumber, "Reading Data Object");
+            _i2CSls32Data.WriteCommandReadMultiPagesRetry(out result, 0x80, commandData, 16, _dataObject.DataObjNumber, "Reading Data Object");
 
             // Check if we received something at all
             if (result == null)

@@ -63,7 +63,7 @@ namespace AlgoInfSLS32A
 
             // The frame is 16 bytes. The helper is given 0x80 and returns only the object data in
             // result.
-            _i2CSls32Data.WriteCommandReadMultiPagesRetry(out result, 0x80, commandData, (uint)16, _dataObject.DataObjNumber, "read data object");
+            _i2CSls32Data.WriteCommandReadMultiPagesRetry(out result, 0x80, commandData, 16, _dataObject.DataObjNumber, "read data object");
 
             // The reply must contain exactly the requested number of bytes. A short reply is
             // treated as a failure, not compared against part of the slice.

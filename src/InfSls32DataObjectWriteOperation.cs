@@ -67,13 +67,11 @@ namespace AlgoInfSLS32A
             _i2CSls32Data.WriteCommandWriteMultiPagesRetry(out result, _dataObject.AddressByte1, _dataObject.AddressByte2, (int)index, slice.Data, (uint)pages, _dataObject.DataObjNumber, "writing Data Object");
 
             sb = new StringBuilder();
-            int j = 0;
             // This builds a dash-separated hex dump of the reply for the error text, for example
             // "FF-01".
             for (int i = 0; i < result.Length; ++i)
             {
                 sb.Append(i < result.Length - 1 ? string.Format("{0:X2}-", result[i]) : string.Format("{0:X2}", result[i]));
-                ++j;
             }
 
             // A first reply byte of 0xFF is the device's failure marker. The error register is

@@ -73,16 +73,14 @@ namespace AlgoInfSLS32A
                 {
                     // Type 1 data objects sit at consecutive IDs from 208 (0xD0), so the third one
                     // reads 0xD2; the byte cast wraps any count above 48.
-                    int temp = 208 + i;
-                    _i2CSls32Data.ReadMetaData(_parms.DutId, 0xF1, (byte)(temp), $"Data Object Type 1 {i + 1}");
+                    _i2CSls32Data.ReadMetaData(_parms.DutId, 0xF1, (byte)(208 + i), $"Data Object Type 1 {i + 1}");
                 }
 
                 for (int i = 0; i < _parms.DataObjectCountType2; i++)            // If Count is 0, skip
                 {
                     // Type 2 data objects start at 224 (0xE0), so a count of 2 reads 0xE0 and
                     // 0xE1; the byte cast wraps any count above 32.
-                    int temp = 224 + i;
-                    _i2CSls32Data.ReadMetaData(_parms.DutId, 0xF1, (byte)(temp), $"Data Object Type 2 {i + 1}");
+                    _i2CSls32Data.ReadMetaData(_parms.DutId, 0xF1, (byte)(224 + i), $"Data Object Type 2 {i + 1}");
                 }
 
                 for (int i = 0; i < _parms.RootCaCertificateCount; i++)            // If Count is 0, skip
@@ -92,11 +90,11 @@ namespace AlgoInfSLS32A
                     // read nothing more.
                     if (i == 0)
                     {
-                        _i2CSls32Data.ReadMetaData(_parms.DutId, 0xE0, (byte)0xE8, "Root CA Certificate 1");
+                        _i2CSls32Data.ReadMetaData(_parms.DutId, 0xE0, 0xE8, "Root CA Certificate 1");
                     }
                     else if (i == 1)
                     {
-                       _i2CSls32Data.ReadMetaData(_parms.DutId, 0xE0, (byte)0xEF, "Root CA Certificate 2");
+                       _i2CSls32Data.ReadMetaData(_parms.DutId, 0xE0, 0xEF, "Root CA Certificate 2");
                     }
                }
             }

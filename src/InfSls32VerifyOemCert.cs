@@ -274,7 +274,7 @@ namespace AlgoInfSLS32A
 
             //get kwargs from deserialized 
             object kwargs;
-            if (!((Dictionary<string, object>)rpcFormat.FormatScriptResponse(_i2CSls32Data.ScriptProductProperties)).TryGetValue("kwargs", out kwargs))
+            if (!rpcFormat.FormatScriptResponse(_i2CSls32Data.ScriptProductProperties).TryGetValue("kwargs", out kwargs))
             {
                 throw new ViperException(ErrorCodes.ProvidedDataNotFound, " kwargs does not exist. Error! ");
             }
@@ -285,15 +285,15 @@ namespace AlgoInfSLS32A
 
             Dictionary<string, object> kwargVals = (Dictionary<string, object>)kwargs;
 
-            foreach (string var in kwargVals.Keys)
+            foreach (string key in kwargVals.Keys)
             {
                 if (_parms.IsDebug)
-                    Console.WriteLine(" Key = {0} ", var);
+                    Console.WriteLine(" Key = {0} ", key);
 
-                if (var == "Verified")
+                if (key == "Verified")
                 {
                     object verified;
-                    if (kwargVals.TryGetValue(var, out verified))
+                    if (kwargVals.TryGetValue(key, out verified))
                     {
                         // A direct cast, so a non-boolean "Verified" value throws
                         // InvalidCastException instead of being read as false.
