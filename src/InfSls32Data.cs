@@ -578,7 +578,7 @@ namespace AlgoInfSLS32A {
 
                 // A single frame holds up to 263 data bytes (272 minus the 9 header and command
                 // bytes).
-                if (dataObjectLen <= (int) (responseMaxLength - 9)) {
+                if (dataObjectLen <= responseMaxLength - 9) {
                     // Frame size is the data plus 14: 3 frame header bytes, ptcr, 8 command bytes
                     // and 2 CRC bytes. For 100 data bytes that is 114 bytes, with 109 in the
                     // length field.
@@ -593,8 +593,8 @@ namespace AlgoInfSLS32A {
                     commandFrame[8] = objectRange;
                     commandFrame[9] = objectAddress;
                     // The caller's offset goes in bytes 10-11, as in the first chained frame.
-                    commandFrame[10] = (byte)(SecondByte(objectOffset));
-                    commandFrame[11] = (byte)(LowByte(objectOffset));
+                    commandFrame[10] = SecondByte(objectOffset);
+                    commandFrame[11] = LowByte(objectOffset);
                     
                     Array.Copy(buffer, 0, commandFrame, 12, dataObjectLen);
                     WriteCommandReadMultiPages(pageAddress, commandFrame, (uint)commandFrame.Length);
@@ -656,8 +656,8 @@ namespace AlgoInfSLS32A {
                             commandFrame[7] = (byte) ((dataObjectLen + 4) & 0xFF);
                             commandFrame[8] = objectRange;
                             commandFrame[9] = objectAddress;
-                            commandFrame[10] = (byte)(SecondByte(objectOffset));
-                            commandFrame[11] = (byte)(LowByte(objectOffset));
+                            commandFrame[10] = SecondByte(objectOffset);
+                            commandFrame[11] = LowByte(objectOffset);
                             Array.Copy(buffer, 0, commandFrame, 12, responseMaxLength - 9);
                             dataObjectLen -= (responseMaxLength - 9);
                             bytesWritten += (responseMaxLength - 9);

@@ -182,7 +182,7 @@ namespace AlgoInfSLS32A
             CmdWriteMetadata[9] = (byte)(commandLength - 10);                           // meta block length
             CmdWriteMetadata[10] = 0xC0;
             CmdWriteMetadata[11] = 0x01;
-            CmdWriteMetadata[12] = (byte)LcsoValue;
+            CmdWriteMetadata[12] = LcsoValue;
 
             byte intIndex = 12;
             if (CacArray.Length != 0)
